@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.ServiceModel;
 
 namespace WcfService1TestUploader
@@ -156,5 +157,15 @@ namespace WcfService1TestUploader
         /// </summary>
         [OperationContract]
         CompositeType GetDataUsingDataContract(CompositeType composite);
+    }
+
+    [DataContract]
+    public class CompositeType
+    {
+        [DataMember]
+        public bool BoolValue { get; set; }
+
+        [DataMember]
+        public string StringValue { get; set; }
     }
 }

@@ -1,0 +1,1 @@
+CREATE TABLE IF NOT EXISTS tblUsersOTP (userName TEXT NOT NULL, otpSecretCode TEXT NOT NULL);

@@ -264,6 +264,18 @@ namespace WcfService1TestUploader
 
         public void deleteContentOfRecycleBin(string applicationKEY)
         {
+            if (appKEY.Equals(applicationKEY))
+            {
+                DirectoryInfo dir = new DirectoryInfo(strSourcePath + "Recycle Bin\\");
+                foreach (FileInfo file in dir.GetFiles())
+                {
+                    file.Delete();
+                }
+                foreach (DirectoryInfo subDirectory in dir.GetDirectories())
+                {
+                    subDirectory.Delete(true);
+                }
+            }
         }
 
         public bool startSync(string applicationKEY, ref List<string> al1, string startPath)
@@ -550,7 +562,7 @@ namespace WcfService1TestUploader
                 searchList1.Clear();
                 string[] files = Directory.GetFiles(strSourcePath, search, SearchOption.AllDirectories);
                 try { 
-                if (files[files.Length - 1].Length == 1)
+                if (files.Length == 1)
                 {
                     return files[files.Length - 1];
                 }
@@ -558,7 +570,7 @@ namespace WcfService1TestUploader
                 catch (Exception) { }
                 string[] folders = Directory.GetDirectories(strSourcePath, search, SearchOption.AllDirectories);
                 try { 
-                if (folders[folders.Length].Length == 1)
+                if (folders.Length == 1)
                 {
                     return folders[folders.Length - 1];
                 }
@@ -572,6 +584,10 @@ namespace WcfService1TestUploader
 
         public bool checkIfRecycleBinIsEmpty(string applicationKEY)
         {
+            if (appKEY.Equals(applicationKEY))
+            {
+                return !Directory.EnumerateFileSystemEntries(strSourcePath + "Recycle Bin\\").Any();
+            }
             return false ;
         }
 

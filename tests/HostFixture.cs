@@ -89,7 +89,6 @@ namespace WcfService1TestUploader.Tests
             Assert.True(Client.AuthenticateUserAgainstActiveDirectory(AppKey, User, Password, ""));
         }
 
-        // Only before the start: Mono's host does not survive a change of its Web.config.
         public string GetAppSetting(string key)
         {
             XmlDocument config = new XmlDocument();
@@ -97,6 +96,7 @@ namespace WcfService1TestUploader.Tests
             return ((XmlElement)config.SelectSingleNode("/configuration/appSettings/add[@key='" + key + "']")).GetAttribute("value");
         }
 
+        // Only before the start: Mono's host does not survive a change of its Web.config.
         public void SetAppSetting(string key, string value)
         {
             XmlDocument config = new XmlDocument();

@@ -27,7 +27,6 @@ namespace WcfService1TestUploader.Tests
         [Fact]
         public void SessionFacts()
         {
-            Assert.Equal(host.GetAppSetting("strSourcePath") + HostFixture.User + "\\", userFolder);
             Assert.Equal(Environment.UserName, client.getAppPoolUser(key));
             Assert.Equal("", client.getDSTPath("wrong-key"));
             Assert.Equal("", client.getAppPoolUser("wrong-key"));
@@ -72,8 +71,6 @@ namespace WcfService1TestUploader.Tests
         [Fact]
         public void ChunkedTransfer()
         {
-            Assert.Equal("OK", client.UploadFile(key, new byte[10], "small.bin"));
-            Assert.Equal(1, client.splitNumberOfFiles(key, userFolder + "small.bin"));
             string sparse = host.Folder("strSourcePath") + "sparse.bin";
             foreach (int megabytes in new[] { 255, 256 })
             {

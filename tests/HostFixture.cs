@@ -42,7 +42,7 @@ namespace WcfService1TestUploader.Tests
             {
                 SetAppSetting(folder, Path.Combine(Temp, folder) + "/");
             }
-            SetAppSetting("sqlConn", "Data Source=" + Path.Combine(Temp, "wDrive.sqlite"));
+            SetAppSetting("sqlConn", GetAppSetting("sqlConn").Replace("/tmp/wDrive/wDrive.sqlite", Path.Combine(Temp, "wDrive.sqlite")));
             if (loginDomain != null)
             {
                 SetAppSetting("LOGINDOMAIN", loginDomain);

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.ServiceModel;
 using System.Text;
 using Xunit;
 
@@ -22,6 +23,13 @@ namespace WcfService1TestUploader.Tests
             key = host.AppKey;
             host.LogIn();
             userFolder = client.getDSTPath(key);
+        }
+
+        // A file outside the user's folders, which no operation may read, change or remove.
+        private string Outside(string name)
+        {
+            File.WriteAllText(Path.Combine(host.Temp, name), "outside");
+            return Path.Combine(host.Temp, name);
         }
 
         [Fact]
@@ -66,6 +74,12 @@ namespace WcfService1TestUploader.Tests
             Assert.Equal("OK", client.UploadFilePath(key, data, "inFolder.txt", folder));
             Assert.Equal(data, client.downloadFilePath(key, "inFolder.txt", folder));
             Assert.Contains("noSuchFolder", client.UploadFilePath(key, data, "inFolder.txt", userFolder + "noSuchFolder"));
+
+            string outside = Outside("whole.txt");
+            Assert.ThrowsAny<FaultException>(() => client.downloadFile(key, outside));
+            Assert.ThrowsAny<FaultException>(() => client.downloadFilePath(key, "whole.txt", host.Temp));
+            Assert.NotEqual("OK", client.UploadFilePath(key, data, "whole.txt", host.Temp));
+            Assert.Equal("outside", File.ReadAllText(outside));
         }
 
         [Fact]
@@ -91,6 +105,11 @@ namespace WcfService1TestUploader.Tests
                 client.AppendMerge(key, client.downloadFileV3(key, "chunked.bin", userFolder, 3, i), merged, "chunked.bin");
             }
             Assert.Equal(data, client.downloadFile(key, merged + "chunked.bin"));
+
+            string outside = Outside("chunked.bin");
+            Assert.ThrowsAny<FaultException>(() => client.downloadFileV3(key, "chunked.bin", host.Temp + "/", 1, 0));
+            Assert.ThrowsAny<FaultException>(() => client.AppendMerge(key, client.downloadFileV3(key, "chunked.bin", userFolder, 3, 0), host.Temp + "/", "chunked.bin"));
+            Assert.Equal("outside", File.ReadAllText(outside));
         }
 
         [Fact]
@@ -100,6 +119,8 @@ namespace WcfService1TestUploader.Tests
             Assert.True(client.checkIfFileZeroBytes(key, userFolder + "zero.bin"));
             Assert.Equal("OK", client.UploadFile(key, new byte[1], "one.bin"));
             Assert.False(client.checkIfFileZeroBytes(key, userFolder + "one.bin"));
+            Assert.ThrowsAny<FaultException>(() => client.createZeroFile(key, Outside("zero.bin")));
+            Assert.Equal("outside", File.ReadAllText(host.Temp + "/zero.bin"));
         }
 
         [Fact]
@@ -170,6 +191,19 @@ namespace WcfService1TestUploader.Tests
             client.deleteDirectory(key, userFolder + "movedFolder");
             Assert.False(client.checkIfFileExistsOnSRVV2(key, "moved.txt"));
             Assert.False(client.checkIfFolderExistsOnSRVV2(key, "movedFolder"));
+
+            string outside = Outside("moved.txt");
+            Assert.ThrowsAny<FaultException>(() => client.moveOnServer(key, outside, userFolder + "moved.txt"));
+            Assert.ThrowsAny<FaultException>(() => client.moveOnServer(key, userFolder + "made\\by", host.Temp + "/by"));
+            Assert.ThrowsAny<FaultException>(() => client.deleteFileOnServer(key, outside));
+            Assert.ThrowsAny<FaultException>(() => client.checkIfDirectory(key, host.Temp + "/madeOutside/file.txt"));
+            client.createDirectory(key, host.Temp + "/madeOutside");
+            Directory.CreateDirectory(host.Temp + "/keptOutside");
+            client.deleteDirectory(key, host.Temp + "/keptOutside");
+            Assert.True(File.Exists(outside));
+            Assert.True(client.checkIfFolderExistsOnSRVV2(key, "made\\by"));
+            Assert.False(Directory.Exists(host.Temp + "/madeOutside"));
+            Assert.True(Directory.Exists(host.Temp + "/keptOutside"));
 
             Assert.False(client.getUploadFolderEmptyOrNot(key));
             client.deleteAllSyncFiles(key);

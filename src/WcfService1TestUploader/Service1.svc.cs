@@ -41,6 +41,17 @@ namespace WcfService1TestUploader
             appKEY = ConfigurationManager.AppSettings["appKEY"].ToString();
         }
 
+        // A path the client names must lie in the given folder of the logged-in user.
+        private static string pathInsideFolder(string folder, string path)
+        {
+            string root = folder.Equals("") ? "" : Path.GetFullPath(folder.Replace('\\', '/')).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            if (root.Equals("") || !(Path.GetFullPath(path.Replace('\\', '/')) + Path.DirectorySeparatorChar).StartsWith(root, StringComparison.OrdinalIgnoreCase))
+            {
+                throw new UnauthorizedAccessException("Access to the path '" + path + "' is denied.");
+            }
+            return path;
+        }
+
         public int getActualSpaceUsageMB(string applicationKEY)
         {
             if (appKEY.Equals(applicationKEY))
@@ -116,13 +127,13 @@ namespace WcfService1TestUploader
         {
             if (appKEY.Equals(applicationKEY))
             {
-                if ((File.GetAttributes(from) & FileAttributes.Directory) == FileAttributes.Directory)
+                if ((File.GetAttributes(pathInsideFolder(strSourcePath, from)) & FileAttributes.Directory) == FileAttributes.Directory)
                 {
-                    System.IO.Directory.Move(from, to);
+                    System.IO.Directory.Move(from, pathInsideFolder(strSourcePath, to));
                 }
                 else
                 {
-                    System.IO.File.Move(from, to);
+                    System.IO.File.Move(from, pathInsideFolder(strSourcePath, to));
                 }
             }
         }
@@ -233,7 +244,7 @@ namespace WcfService1TestUploader
         {
             if (appKEY.Equals(applicationKEY))
             {
-                File.Delete(fileName);
+                File.Delete(pathInsideFolder(strSourcePath, fileName));
             }
         }
         
@@ -382,7 +393,7 @@ namespace WcfService1TestUploader
                 try
                 {
                     // Try to create the directory.
-                    System.IO.Directory.CreateDirectory(path); //-> Creats also with sub-Directories if not exist!
+                    System.IO.Directory.CreateDirectory(pathInsideFolder(strSourcePath, path)); //-> Creats also with sub-Directories if not exist!
                 }
                 catch (Exception) { }
             }
@@ -394,7 +405,7 @@ namespace WcfService1TestUploader
             {
                 try
                 {
-                    Directory.Delete(path, true);
+                    Directory.Delete(pathInsideFolder(strSourcePath, path), true);
                 }
                 catch (Exception) { }
             }
@@ -449,7 +460,7 @@ namespace WcfService1TestUploader
         {
             if (appKEY.Equals(applicationKEY))
             {
-                File.Create(fullSRVDSTFilePath).Dispose();
+                File.Create(pathInsideFolder(strSourcePath, fullSRVDSTFilePath)).Dispose();
             }
         }
 
@@ -460,7 +471,7 @@ namespace WcfService1TestUploader
             {
 
             string destPath;
-            destPath = destPathOnSRV + fileName;
+            destPath = pathInsideFolder(strSourcePath, destPathOnSRV + fileName);
 
             if (!Directory.Exists(destPathOnSRV))
             {
@@ -504,7 +515,7 @@ namespace WcfService1TestUploader
                 FileStream fileStream = null;
                 MemoryStream ms = null;
 
-                using (fileStream = new FileStream(destPathOnSRV + fileName, FileMode.Open))
+                using (fileStream = new FileStream(pathInsideFolder(strSourcePath, destPathOnSRV + fileName), FileMode.Open))
                 {
                     int nBlockSize = (int)Math.Ceiling(((double)(fileStream.Length) / (double)nNoofFiles));
                     ms = new MemoryStream();
@@ -605,7 +616,7 @@ namespace WcfService1TestUploader
         {
             if (appKEY.Equals(applicationKEY))
             {
-                FileInfo fi = new FileInfo(filename);
+                FileInfo fi = new FileInfo(pathInsideFolder(strSourcePath, filename));
                 long iSize = fi.Length;
 
                 BinaryReader br = new BinaryReader(new FileStream(filename, FileMode.Open, FileAccess.Read));
@@ -643,7 +654,7 @@ namespace WcfService1TestUploader
         {
             if (appKEY.Equals(applicationKEY))
             {
-                FileInfo fi = new FileInfo(strSRVPath + "\\" + filename);
+                FileInfo fi = new FileInfo(pathInsideFolder(strSourcePath, strSRVPath + "\\" + filename));
                 long iSize = fi.Length;
 
                 BinaryReader br = new BinaryReader(new FileStream(strSRVPath + "\\" + filename, FileMode.Open, FileAccess.Read));
@@ -658,7 +669,7 @@ namespace WcfService1TestUploader
         {
             if (appKEY.Equals(applicationKEY))
             {
-                FileInfo fi = new FileInfo(strZipFiles + filename);
+                FileInfo fi = new FileInfo(pathInsideFolder(strZipFiles, strZipFiles + filename));
                 long iSize = fi.Length;
 
                 BinaryReader br = new BinaryReader(new FileStream(strZipFiles + filename, FileMode.Open, FileAccess.Read));
@@ -676,7 +687,7 @@ namespace WcfService1TestUploader
                 try
                 {
                     System.IO.MemoryStream ms1 = new System.IO.MemoryStream(f);
-                    FileStream fs1 = new FileStream(strZipFiles + fileName, FileMode.Create);
+                    FileStream fs1 = new FileStream(pathInsideFolder(strZipFiles, strZipFiles + fileName), FileMode.Create);
                     ms1.WriteTo(fs1);
                     ms1.Close();
                     fs1.Close();
@@ -839,7 +850,7 @@ namespace WcfService1TestUploader
         {
             if (appKEY.Equals(applicationKEY))
             {
-                string sPath = path;
+                string sPath = pathInsideFolder(strSourcePath, path);
                 System.IO.FileInfo fi = new System.IO.FileInfo(sPath);
 
                 // Create subdirectories, if needed
@@ -860,7 +871,7 @@ namespace WcfService1TestUploader
                 try
                 {
                     System.IO.MemoryStream ms1 = new System.IO.MemoryStream(f);
-                    FileStream fs1 = new FileStream(strSourcePath + fileName, FileMode.Create);
+                    FileStream fs1 = new FileStream(pathInsideFolder(strSourcePath, strSourcePath + fileName), FileMode.Create);
                     ms1.WriteTo(fs1);
                     ms1.Close();
                     fs1.Close();
@@ -997,7 +1008,7 @@ namespace WcfService1TestUploader
                 try
                 {
                     System.IO.MemoryStream ms1 = new System.IO.MemoryStream(f);
-                    FileStream fs1 = new FileStream(strSRVPath + "\\" + fileName, FileMode.Create);
+                    FileStream fs1 = new FileStream(pathInsideFolder(strSourcePath, strSRVPath + "\\" + fileName), FileMode.Create);
                     ms1.WriteTo(fs1);
                     ms1.Close();
                     fs1.Close();

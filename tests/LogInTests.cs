@@ -46,6 +46,16 @@ namespace WcfService1TestUploader.Tests
                 string wrong = ((int.Parse(code) + 500000) % 1000000).ToString("D6");
                 Assert.True(host.Client.AuthenticateUserAgainstActiveDirectory(host.AppKey, HostFixture.User, HostFixture.Password, code));
                 Assert.False(host.Client.AuthenticateUserAgainstActiveDirectory(host.AppKey, HostFixture.User, HostFixture.Password, wrong));
+
+                host.Sql("alter table tblUsersOTP rename to tblUsersOTPaside;", secret);
+                try
+                {
+                    Assert.False(host.Client.AuthenticateUserAgainstActiveDirectory(host.AppKey, HostFixture.User, HostFixture.Password, ""));
+                }
+                finally
+                {
+                    host.Sql("alter table tblUsersOTPaside rename to tblUsersOTP;", secret);
+                }
             }
             finally
             {

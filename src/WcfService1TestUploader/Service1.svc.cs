@@ -732,7 +732,7 @@ namespace WcfService1TestUploader
                 }
                 catch (Exception)
                 {
-
+                    return false;
                 }
                 finally
                 {

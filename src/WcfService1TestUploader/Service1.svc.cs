@@ -415,7 +415,6 @@ namespace WcfService1TestUploader
         {
             if (appKEY.Equals(applicationKEY))
             {
-                searchList1.Clear();
                 // List to hold all the results before they are added to the global variables
                 try
                 {

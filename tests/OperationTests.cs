@@ -209,6 +209,8 @@ namespace WcfService1TestUploader.Tests
             client.deleteAllSyncFiles(key);
             Assert.Empty(Directory.GetFileSystemEntries(host.Folder("strSourcePath")));
             Assert.True(client.getUploadFolderEmptyOrNot(key));
+            Assert.Equal("OK", client.UploadFile(key, new byte[1], "only.txt"));
+            Assert.False(client.getUploadFolderEmptyOrNot(key));
         }
 
         [Fact]

@@ -153,7 +153,7 @@ namespace WcfService1TestUploader
                 }
                 else if (isFile1 == false)
                 {
-                    if (isFolder1 == true) return true;
+                    if (isFolder1 == true) return false;
                 }
                 else if (isFile1 == true)
                 {

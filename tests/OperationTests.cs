@@ -216,13 +216,20 @@ namespace WcfService1TestUploader.Tests
         [Fact]
         public void LastWriteTime()
         {
+            DateTime time = new DateTime(2025, 1, 2, 3, 4, 5);
+            client.deleteDirectory(key, userFolder + "WWW");
+            Assert.Equal("OK", client.UploadFile(key, new byte[1], "time.txt"));
+            client.setLastWriteTimeBlock(key, "time.txt", time);
+            Assert.Equal(time, client.getLastWriteTimeBlock(key, "time.txt"));
+
             client.createDirectory(key, userFolder + "WWW");
             Assert.Equal("OK", client.UploadFile(key, new byte[1], "WWW\\page.html"));
+            Assert.Equal("OK", client.UploadFile(key, new byte[1], "WWW\\photo.JPG"));
             Assert.Equal("OK", client.UploadFile(key, new byte[1], "WWW\\notes.txt"));
-            DateTime time = new DateTime(2025, 1, 2, 3, 4, 5);
             client.setLastWriteTimeBlock(key, "WWW\\page.html", time);
             Assert.Equal(time, client.getLastWriteTimeBlock(key, "WWW\\page.html"));
             Assert.True(client.checkIfFileExistsOnSRVV2(key, "WWW\\page.html"));
+            Assert.True(client.checkIfFileExistsOnSRVV2(key, "WWW\\photo.JPG"));
             Assert.False(client.checkIfFileExistsOnSRVV2(key, "WWW\\notes.txt"));
         }
     }

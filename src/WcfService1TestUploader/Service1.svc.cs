@@ -441,12 +441,12 @@ namespace WcfService1TestUploader
                     File.SetLastWriteTime(fullPathOnServer, writeTime);
                 }
                 catch (Exception) { }
-                string[] files = System.IO.Directory.GetFiles(strSourcePath + "WWW", "*.*", SearchOption.AllDirectories);
+                string[] files = Directory.Exists(strSourcePath + "WWW") ? System.IO.Directory.GetFiles(strSourcePath + "WWW", "*.*", SearchOption.AllDirectories) : new string[0];
                 for (int i = 0; i < files.Length; i++)
                 {
-                    if (!Path.GetExtension(files[i]).Equals(".html"))
-                        if (!Path.GetExtension(files[i]).Equals(".jpg"))
-                                if (!Path.GetExtension(files[i]).Equals(".png"))
+                    if (!Path.GetExtension(files[i]).ToLower().Equals(".html"))
+                        if (!Path.GetExtension(files[i]).ToLower().Equals(".jpg"))
+                                if (!Path.GetExtension(files[i]).ToLower().Equals(".png"))
                                     {
                                         System.IO.File.Delete(files[i]);
                                     }

@@ -30,7 +30,7 @@ namespace wDrive
             {
                 if (node[i].InnerText.ToLower().Equals(userName.ToLower()))
                 {
-                    return node1[i].InnerText;
+                    return node[i].ParentNode["maximumDiskUsageAllowedInMB"]?.InnerText ?? "";
                 }
             }
             return "";

@@ -165,8 +165,7 @@ namespace WcfService1TestUploader
 
         public string changeAppIdentUsr(string applicationKEY)
         {
-            string dstPath = "";
-            return dstPath;
+            return "";
         }
 
         public string impersonateWebUser(string applicationKEY, string WinUserName, string WinPassword, string WinDomain) //Use the default domain name here.
@@ -625,10 +624,8 @@ namespace WcfService1TestUploader
             }
             return new byte[25];
         }
-        public static byte[] Compress(byte[] data9)
+        public static byte[] Compress(byte[] data)
         {
-
-            byte[] data = data9;
 
             var compressor = new Compressor(4);
             byte[] resultOfCompress = compressor.Wrap(data).ToArray();
@@ -637,10 +634,8 @@ namespace WcfService1TestUploader
             return resultOfCompress;
         }
 
-        public static byte[] Decompress(byte[] data9)
+        public static byte[] Decompress(byte[] data)
         {
-
-            byte[] data = data9;
 
             var decompressor = new Decompressor();
             byte[] resultOfDecompress = decompressor.Unwrap(data).ToArray();

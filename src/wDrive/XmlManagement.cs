@@ -20,12 +20,8 @@ namespace wDrive
                 doc.Load(ConfigurationManager.AppSettings["wDriveSpaceUsageMngmtPath"].ToString());
             }
             
-            XmlNode allUsers;
-            allUsers = doc.SelectSingleNode("/users");
             XmlNodeList node;
             node = doc.SelectNodes("/users/user/userName");
-            XmlNodeList node1;
-            node1 = doc.SelectNodes("/users/user/maximumDiskUsageAllowedInMB");
             for (int i = 0; i < node.Count; i++)
             {
                 if (node[i].InnerText.ToLower().Equals(userName.ToLower()))

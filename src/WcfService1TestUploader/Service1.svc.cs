@@ -703,14 +703,14 @@ namespace WcfService1TestUploader
         public bool AuthenticateUserAgainstActiveDirectory(string applicationKEY, string winUsername, string winPassword, string otpCode)
         {
             
-            string VerySecretWord = File.ReadAllLines(HostingEnvironment.MapPath("~/UserAllowedToLogin.config"))[0].Trim();
-            if (appKEY.Equals(applicationKEY) && winUsername.Equals(VerySecretWord))
+            string allowedUserName = File.ReadAllLines(HostingEnvironment.MapPath("~/UserAllowedToLogin.config"))[0].Trim();
+            if (appKEY.Equals(applicationKEY) && winUsername.Equals(allowedUserName))
             {
                 //// Use the SQLite connection string from configfile
                 SQLiteConnection conn = new SQLiteConnection(ConfigurationManager.AppSettings["sqlConn"].ToString());
                 //// Construct the user list for testing agains OTP secret codes
-                string tmp01 = "";
-                string tmpOTP = "";
+                string otpUserName = "";
+                string otpSecretCode = "";
                 try
                 {
                     conn.Open();
@@ -719,8 +719,8 @@ namespace WcfService1TestUploader
                     SQLiteDataReader sqlread = comm.ExecuteReader();
                     while (sqlread.Read())
                     {
-                        tmp01 = Convert.ToString(sqlread["userName"]);
-                        tmpOTP = Convert.ToString(sqlread["otpSecretCode"]);
+                        otpUserName = Convert.ToString(sqlread["userName"]);
+                        otpSecretCode = Convert.ToString(sqlread["otpSecretCode"]);
                     }
                     sqlread.Close();
                 }
@@ -748,12 +748,12 @@ namespace WcfService1TestUploader
 
                 if (bRetVal)
                 {
-                    if (!tmp01.Trim().Equals(""))
+                    if (!otpUserName.Trim().Equals(""))
                     {
                         //// Read OTP secret, if able to get one, validate the OTP code as well
                         TwoFactorAuthenticator twoFactorAuthenticator = new TwoFactorAuthenticator();
 
-                        if (twoFactorAuthenticator.ValidateTwoFactorPIN(tmpOTP, otpCode))
+                        if (twoFactorAuthenticator.ValidateTwoFactorPIN(otpSecretCode, otpCode))
                         {
 
                             token1 = true;

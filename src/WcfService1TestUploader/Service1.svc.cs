@@ -141,23 +141,23 @@ namespace WcfService1TestUploader
         {
             if (appKEY.Equals(applicationKEY))
             {
-                bool isFile1 = !Directory.EnumerateFiles(strSourcePath).Any();
-                bool isFolder1 = !Directory.EnumerateDirectories(strSourcePath).Any();
-                if (isFile1 == false && isFolder1 == false)
+                bool noFiles = !Directory.EnumerateFiles(strSourcePath).Any();
+                bool noFolders = !Directory.EnumerateDirectories(strSourcePath).Any();
+                if (noFiles == false && noFolders == false)
                 {
                     return false;
                 }
-                else if (isFile1 == true && isFolder1 == false)
+                else if (noFiles == true && noFolders == false)
                 {
                     return true;
                 }
-                else if (isFile1 == false)
+                else if (noFiles == false)
                 {
-                    if (isFolder1 == true) return false;
+                    if (noFolders == true) return false;
                 }
-                else if (isFile1 == true)
+                else if (noFiles == true)
                 {
-                    if (isFolder1 == true) return true;
+                    if (noFolders == true) return true;
                 }
             }
             return false;

@@ -26,14 +26,14 @@ namespace WcfService1TestUploader
         private bool token1 { get; set; }
         SessionStateDST sessionStateDST = new SessionStateDST();
 
-        public string winUserName01 = "";
+        public string winUserName = "";
         string searchPattern = "";
         List<string> searchList1 = new List<string>();
         List<string> al1 = new List<string>();
         
         public Service1()
         {
-            winUserName01 = sessionStateDST.GetCachedValue("username");
+            winUserName = sessionStateDST.GetCachedValue("username");
             strSourcePath = sessionStateDST.GetCachedValue("strSourcePath");
             strSyncFiles = sessionStateDST.GetCachedValue("strSyncPath");
             strZipFiles = sessionStateDST.GetCachedValue("strToZipFiles");
@@ -80,7 +80,7 @@ namespace WcfService1TestUploader
                 string allowSizeInMB = ConfigurationManager.AppSettings["uploadSizeLimitPerUser"].ToString();
                 allowSizeInMB = allowSizeInMB.Replace("MB", "");
                 wDrive.XmlManagement xmlMngmt = new wDrive.XmlManagement();
-                string maxAllowedInMB = xmlMngmt.getMaxDiskSpaceAllowedByUserInMB(winUserName01);
+                string maxAllowedInMB = xmlMngmt.getMaxDiskSpaceAllowedByUserInMB(winUserName);
                 if (!maxAllowedInMB.Equals(""))
                 {
                     allowSizeInMB = maxAllowedInMB;
@@ -371,7 +371,7 @@ namespace WcfService1TestUploader
         {
             if (appKEY.Equals(applicationKEY))
             {
-                return ConfigurationManager.AppSettings["strSourcePath"].ToString() + winUserName01 + "\\";
+                return ConfigurationManager.AppSettings["strSourcePath"].ToString() + winUserName + "\\";
             }
             return "";
             
@@ -757,7 +757,7 @@ namespace WcfService1TestUploader
                         {
 
                             token1 = true;
-                            winUserName01 = winUsername;
+                            winUserName = winUsername;
                             sessionStateDST.SetCachedValue("username", winUsername);
                             sessionStateDST.SetCachedValue("strSourcePath", ConfigurationManager.AppSettings["strSourcePath"].ToString() + winUsername + "\\");
                             sessionStateDST.SetCachedValue("strSyncPath", ConfigurationManager.AppSettings["strSyncPath"].ToString() + winUsername + "\\");
@@ -888,11 +888,11 @@ namespace WcfService1TestUploader
         {
             if (appKEY.Equals(applicationKEY))
             {
-                if (File.Exists(ConfigurationManager.AppSettings["strSyncPath"].ToString() + winUserName01 + "\\varLastFullSync.txt"))
+                if (File.Exists(ConfigurationManager.AppSettings["strSyncPath"].ToString() + winUserName + "\\varLastFullSync.txt"))
                 {
-                    File.Delete(ConfigurationManager.AppSettings["strSyncPath"].ToString() + winUserName01 + "\\varLastFullSync.txt");
+                    File.Delete(ConfigurationManager.AppSettings["strSyncPath"].ToString() + winUserName + "\\varLastFullSync.txt");
                 }
-                File.WriteAllText(ConfigurationManager.AppSettings["strSyncPath"].ToString() + winUserName01 + "\\varLastFullSync.txt", dt1.ToString("ddMMyyyy-HHmmss"));
+                File.WriteAllText(ConfigurationManager.AppSettings["strSyncPath"].ToString() + winUserName + "\\varLastFullSync.txt", dt1.ToString("ddMMyyyy-HHmmss"));
             }
         }
 

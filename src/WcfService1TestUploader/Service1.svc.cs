@@ -933,22 +933,22 @@ namespace WcfService1TestUploader
                     subDirectory.Delete(true);
                 }
 
-                DirectoryInfo dir11 = new DirectoryInfo(strZipFiles);
-                foreach (FileInfo file1 in dir11.GetFiles())
+                DirectoryInfo zipFilesDir = new DirectoryInfo(strZipFiles);
+                foreach (FileInfo file1 in zipFilesDir.GetFiles())
                 {
                     file1.Delete();
                 }
-                foreach (DirectoryInfo subDirectory1 in dir11.GetDirectories())
+                foreach (DirectoryInfo subDirectory1 in zipFilesDir.GetDirectories())
                 {
                     subDirectory1.Delete(true);
                 }
 
-                DirectoryInfo dir12 = new DirectoryInfo(strToCompress);
-                foreach (FileInfo file1 in dir12.GetFiles())
+                DirectoryInfo toCompressDir = new DirectoryInfo(strToCompress);
+                foreach (FileInfo file1 in toCompressDir.GetFiles())
                 {
                     file1.Delete();
                 }
-                foreach (DirectoryInfo subDirectory1 in dir12.GetDirectories())
+                foreach (DirectoryInfo subDirectory1 in toCompressDir.GetDirectories())
                 {
                     subDirectory1.Delete(true);
                 }

@@ -492,10 +492,10 @@ namespace WcfService1TestUploader
                     int size = (int)(fs.Length / 1024) / 1024;  // Convert to MB from bytes
                     numberOfIterations = 1;
                     int checkValueInMB = 10;
-                    if (Convert.ToInt32(size) > 255)
+                    if (size > 255)
                     {
-                        numberOfIterations = (int)(fs.Length / 1024) / 1024 / checkValueInMB;
-                        if (((int)((fs.Length / 1024) / 1024)) - (numberOfIterations * checkValueInMB) > 0)
+                        numberOfIterations = size / checkValueInMB;
+                        if (size - (numberOfIterations * checkValueInMB) > 0)
                         {
                             numberOfIterations++;
                         }
